@@ -1,0 +1,5 @@
+namespace SolmeTix.Trimming;
+
+public sealed class KeepForReflectionAttribute : Attribute
+{
+}
