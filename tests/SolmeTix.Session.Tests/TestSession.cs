@@ -8,18 +8,50 @@ public class TestSession : SessionService<string>
 {
 	public readonly List<string> Calls = new();
 
+	public Exception? Error;
+
+	public bool Refreshable;
+
+	public string? Saved;
+
 
 	protected override Task<AuthData> MakeLogin(string authType, Credentials? credentials, CancellationToken token)
 	{
 		Calls.Add($"login {authType} {credentials?.Login} {Plain(credentials?.Password)}".TrimEnd());
-		return Task.FromResult(Create(authType, credentials?.Login ?? authType));
+		return Error is { } ? throw Error : Task.FromResult(Create(authType, credentials?.Login ?? authType));
 	}
 
 
 	protected override Task MakeLogout(AuthData authData, CancellationToken token)
 	{
 		Calls.Add("logout");
-		return Task.CompletedTask;
+		return Error is { } ? throw Error : Task.CompletedTask;
+	}
+
+
+	protected override async Task<AuthData> MakeTokenRefresh(AuthData authData, CancellationToken token)
+	{
+		Calls.Add("refresh");
+		await Task.Delay(50, token);
+		return Create(authData.AuthType!, "refreshed");
+	}
+
+
+	protected override Task<AuthData?> MakeRestoreAuthorization(CancellationToken token)
+	{
+		return Task.FromResult(Saved is { } ? Create("saved", Saved) : null);
+	}
+
+
+	protected override Task<AuthData?> MakeRestoreAuthorization(string passedData, CancellationToken token)
+	{
+		return Task.FromResult<AuthData?>(Create("passed", passedData));
+	}
+
+
+	protected override string? CreateDemoData()
+	{
+		return "demo";
 	}
 
 
@@ -29,7 +61,8 @@ public class TestSession : SessionService<string>
 		{
 			AuthType = authType,
 			Data = data,
-			Token = Secure(Guid.NewGuid().ToString())
+			Token = Secure(Guid.NewGuid().ToString()),
+			Refreshable = Refreshable
 		};
 	}
 
