@@ -8,6 +8,7 @@ public abstract class SessionService<T> : ISessionService<T>
 {
 	private readonly TaskFactory _factory;
 	private readonly ConcurrentExclusiveSchedulerPair _pair = new();
+	private readonly SemaphoreSlim _lock = new(1, 1);
 	private Task? _currentRefreshTask;
 	
 	private Timer? _sessionTimer;
@@ -641,16 +642,34 @@ public abstract class SessionService<T> : ISessionService<T>
 	private async Task ScheduleTask(CancellationToken token, Func<Task> factory)
 	{
 		token.ThrowIfCancellationRequested();
-		var task = await _factory.StartNew(factory);
-		await task;
+		await _lock.WaitAsync(token);
+
+		try
+		{
+			var task = await _factory.StartNew(factory);
+			await task;
+		}
+		finally
+		{
+			_lock.Release();
+		}
 	}
 	
 	
 	private async Task<T> ScheduleTask<T>(CancellationToken token, Func<Task<T>> factory)
 	{
 		token.ThrowIfCancellationRequested();
-		var task = await _factory.StartNew(factory);
-		return await task;
+		await _lock.WaitAsync(token);
+
+		try
+		{
+			var task = await _factory.StartNew(factory);
+			return await task;
+		}
+		finally
+		{
+			_lock.Release();
+		}
 	}
 
 	#endregion

@@ -134,6 +134,13 @@ public class JobTests
 		Assert.False(Service.IsAutentificated);
 		Assert.Null(Service.Token);
 		Assert.True(logouted);
+
+		// A logout called while a login still waits for MakeLogin runs after it.
+		var login = Service.Login();
+		await Service.Logout();
+		await login;
+
+		Assert.False(Service.IsAutentificated);
 	}
 
 

@@ -15,10 +15,11 @@ public class TestSession : SessionService<string>
 	public string? Saved;
 
 
-	protected override Task<AuthData> MakeLogin(string authType, Credentials? credentials, CancellationToken token)
+	protected override async Task<AuthData> MakeLogin(string authType, Credentials? credentials, CancellationToken token)
 	{
 		Calls.Add($"login {authType} {credentials?.Login} {Plain(credentials?.Password)}".TrimEnd());
-		return Error is { } ? throw Error : Task.FromResult(Create(authType, credentials?.Login ?? authType));
+		await Task.Delay(50, token);
+		return Error is { } ? throw Error : Create(authType, credentials?.Login ?? authType);
 	}
 
 
