@@ -656,7 +656,7 @@ public abstract class SessionService<T> : ISessionService<T>
 	}
 	
 	
-	private async Task<T> ScheduleTask<T>(CancellationToken token, Func<Task<T>> factory)
+	private async Task<TResult> ScheduleTask<TResult>(CancellationToken token, Func<Task<TResult>> factory)
 	{
 		token.ThrowIfCancellationRequested();
 		await _lock.WaitAsync(token);
