@@ -6,7 +6,7 @@ using Xunit;
 
 namespace SolmeTix.Session.Tests;
 
-// One test a job of ../shared/JOBS.md, through ISessionService<T> as a caller uses it.
+// One test for each job that the library does for a caller, through ISessionService<T> as a caller uses it.
 public class JobTests
 {
 	private readonly TestSession _session = new();
